@@ -156,6 +156,9 @@ class ESSplitWriter : ISplitWriter
   public void Split ()
   {
     iddFile.Close ();
+    if (infoFile.CanWrite)
+      InfoWriter.Write (Encoding.UTF8.GetBytes ("</IndexContainer>"));
+    infoFile.Close ();
 
     if (!isActive)
       return;
@@ -173,6 +176,9 @@ class ESSplitWriter : ISplitWriter
   public void Close ()
   {
     iddFile.Close ();
+    if (infoFile.CanWrite)
+      InfoWriter.Write (Encoding.UTF8.GetBytes ("</IndexContainer>"));
+    infoFile.Close ();
 
     if (!isActive)
       return;

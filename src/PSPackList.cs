@@ -1,5 +1,6 @@
 internal interface ISplitWriter {
   void Write(byte[] buffer, int offset, int length);
+  void Write(byte[] buffer, int offset, int length, long sortDts, long ptsOffset, bool isPFrame);
   void Split();
   void Close();
 

@@ -2,6 +2,29 @@ using System;
 using System.Threading;
 using System.IO;
 
+interface IPesStream
+{
+  int Read( byte[] buffer, int offset ) ;
+  TimeStamp GetPTS() ;
+}
+
+interface IEsStream
+{
+  bool Read() ;
+  void Write( BinaryWriter bw ) ;
+  void Write( ESSplitWriter s ) ;
+  void WriteIddLast( ESSplitWriter s ) ;
+}
+
+interface ISplitWriterList
+{
+  ISplitWriter Add( string baseFileName, PSPackList.Data dataType ) ;
+  ISplitWriter this[ int streamNum ] { get ; }
+  void Split() ;
+  void Close() ;
+  string LongestSplitFileNames { get ; }
+}
+
 abstract class AudioES
 {
   public const int PtsIndicatorHash = -1 ;
@@ -89,6 +112,7 @@ abstract class AudioES
       af.Write( (ISplitWriter)s, sortDts ) ;
       s.IddWriter.Write( iddPos ) ;
       
+      iddPos += af.Length ;
       sortDts += af.Duration ;
     }
     return ;
@@ -458,6 +482,97 @@ class MP2Frame : AudioFrame
 } ;
 
 
+class AC3Frame : AudioFrame
+{
+  // frame sizes in 16-bit words, one row per pair of frame size codes:
+  // 48kHz, 44.1kHz (odd codes add one word), 32kHz, kBit/s
+  static int[,] frameSizeTable = new int[,]
+  {
+    {   64,   69,   96,  32 },
+    {   80,   87,  120,  40 },
+    {   96,  104,  144,  48 },
+    {  112,  121,  168,  56 },
+    {  128,  139,  192,  64 },
+    {  160,  174,  240,  80 },
+    {  192,  208,  288,  96 },
+    {  224,  243,  336, 112 },
+    {  256,  278,  384, 128 },
+    {  320,  348,  480, 160 },
+    {  384,  417,  576, 192 },
+    {  448,  487,  672, 224 },
+    {  512,  557,  768, 256 },
+    {  640,  696,  960, 320 },
+    {  768,  835, 1152, 384 },
+    {  896,  975, 1344, 448 },
+    { 1024, 1114, 1536, 512 },
+    { 1152, 1253, 1728, 576 },
+    { 1280, 1393, 1920, 640 }
+  } ;
+
+  static long[] sampleRate = { 48000, 44100, 32000 } ;
+
+  int sampleRateCode ;
+  int frameSizeCode ;
+  int audioCodingMode ;
+
+  public override int ParseFrame( int readLength )
+  {
+    // check for minimum length
+    if ( readLength < 7 )
+      return 1 ;
+
+    // header check
+    if ( this.buffer[0] != 0x0b || this.buffer[1] != 0x77 )
+      return -1 ;
+
+    sampleRateCode = ( buffer[4] & 0xc0 ) >> 6 ;
+    frameSizeCode = buffer[4] & 0x3f ;
+    audioCodingMode = ( buffer[6] & 0xe0 ) >> 5 ;
+
+    if ( sampleRateCode == 3 )
+      return -2 ;
+
+    if ( frameSizeCode > 37 )
+      return -3 ;
+
+    // Positive means more bytes are needed; negative means too much was read.
+    return this.Length - readLength ;
+  }
+
+  public override int HashCode
+  {
+    set
+    {
+      // Hash layout: bits 0-5 frame size code, bits 6-7 sample rate code, bits 8-10 coding mode.
+      frameSizeCode = value & 0x3f ;
+      sampleRateCode = ( value & 3 << 6 ) >> 6 ;
+      audioCodingMode = ( value & 7 << 8 ) >> 8 ;
+    }
+
+    get
+    {
+      return audioCodingMode << 8 | sampleRateCode << 6 | frameSizeCode ;
+    }
+  }
+
+  public override int Length
+  {
+    get
+    {
+      int words = frameSizeTable[ frameSizeCode >> 1, sampleRateCode ] ;
+      if ( sampleRateCode == 1 )
+        words += frameSizeCode & 1 ;
+      return words * 2 ;
+    }
+  }
+
+  /// <summary>
+  /// 1536 samples a frame; 564480 cycles at 48000 Hz.
+  /// </summary>
+  public override long Duration { get { return ( 1536 * 17640000L ) / sampleRate[ sampleRateCode ] ; } }
+} ;
+
+
 class AVStream
 {
   private PacketList inPacketList ;
@@ -479,6 +594,66 @@ class AVStream
     sync = 0 ;
   }
   
+  // count the PES stream ids and open a parser on the first one seen MinSyncCount times
+  public bool SyncOnAnyStream()
+  {
+    if ( isSynced )
+      return true ;
+
+    for (;;)
+    {
+      Packet packet = inPacketList.Read() ;
+      if ( packet == null )
+        return false ;
+
+      for ( int pos = packet.DataOffset ; pos < packet.UsedLength ; pos++ )
+      {
+        uint lastSync = sync ;
+        sync = ( sync >> 8 ) | (uint)packet.Buffer[pos] << 24 ;
+        if ( ( sync & 0xffffff ) != 0x010000 )
+          continue ;
+
+        int id = (int)( sync >> 24 ) ;
+        int payload = 0 ;
+        if ( id == 0xbd )
+        {
+          // private stream 1: the first payload byte tells teletext and DVD AC3 apart
+          if ( pos + 5 >= packet.UsedLength || pos + 6 + packet.Buffer[pos + 5] >= packet.UsedLength )
+            continue ;
+          payload = packet.Buffer[ pos + 6 + packet.Buffer[pos + 5] ] ;
+          if ( payload >= 0x10 && payload <= 0x1f )
+            continue ;
+        }
+        else if ( id < 0xc0 || id > 0xef )
+          continue ;
+
+        if ( ++syncIdCount[id] < inPacketList.Record.MinSyncCount )
+          continue ;
+
+        if ( id >= 0xe0 )
+        {
+          Parser = new VideoES( inPacketList, packet, lastSync, pos ) ;
+          DataType = PSPackList.Data.Video ;
+        }
+        else if ( id >= 0xc0 )
+        {
+          Parser = new MP2_ES( inPacketList, packet, lastSync, pos ) ;
+          DataType = PSPackList.Data.MP2 ;
+        }
+        else
+        {
+          if ( payload >= 0x80 && payload <= 0x87 )
+            Parser = new DvdAC3_ES( inPacketList, packet, lastSync, pos ) ;
+          else
+            Parser = new AC3_ES( inPacketList, packet, lastSync, pos ) ;
+          DataType = PSPackList.Data.AC3 ;
+        }
+        isSynced = true ;
+        return true ;
+      }
+    }
+  }
+
   public bool Read() { return Parser.Read() ; }
   public void Write( BinaryWriter bw ) { Parser.Write(bw) ; }
   public void Write( ESSplitWriter s ) { Parser.Write(s) ; }
@@ -622,7 +797,7 @@ class ESSync
     
 foundPrimaryStream:    
     // continue if sync success
-    if ( FindSync( primaryStream ) != PSPackList.Data.None )
+    if ( FindSync( primaryStream ) == PSPackList.Data.None )
     {
       WriteUnsynced() ;
       goto exitWriter ;

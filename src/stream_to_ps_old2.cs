@@ -8,6 +8,17 @@ using System.Threading;
 using System.Text;
 using System.Text.RegularExpressions;
 
+interface IRecordLog {
+	void Write(string message);
+	void Close();
+	string FileName { set; }
+	bool IsFileMode { get; }
+}
+
+interface IRecordControl {
+	bool Start();
+}
+
 class RecordArgs {
 	public enum StreamData { Video, Audio };
 
