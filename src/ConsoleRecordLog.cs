@@ -13,9 +13,18 @@ class ConsoleRecordLog : IRecordLog
   {
   }
 
+  /// <summary>
+  /// A log already opened under the old name is closed, so the next message opens the new one.
+  /// </summary>
   public string FileName
   {
-    set { fileName = value; }
+    set
+    {
+      if (logFile != null)
+        logFile.Close ();
+      logFile = null;
+      fileName = value;
+    }
   }
 
   public bool IsFileMode

@@ -20,7 +20,8 @@ class StreamToPs {
 		bool isTimer = false;
 		DateTime startTime = DateTime.Now;
 		DateTime endTime = DateTime.MaxValue;
-		int dboxPort = -1;
+		bool isDBox = false;
+		int dboxPort = 0;
 		try {
 			for(int i = 0;i < args.Length;++i) {
 				switch(args[i]) {
@@ -76,7 +77,7 @@ class StreamToPs {
 					break;
 				case "-udptimeout": record.IsUdpTimeOut = true; break;
 				case "-dbox":
-					dboxPort = 4000;
+					isDBox = true;
 					if(i + 1 < args.Length && !args[i + 1].StartsWith("-"))
 						dboxPort = int.Parse(args[++i]);
 					break;
@@ -87,14 +88,14 @@ class StreamToPs {
 				default: throw new ArgumentException(args[i]);
 				}
 			}
-			if(files == null && dboxPort < 0 && !record.IsHost)
+			if(files == null && !isDBox && !record.IsHost)
 				throw new ArgumentException("-host");
 		} catch(Exception) {
 			Console.Write(usage);
 			return 1;
 		}
 		// the box names each recording's log itself
-		if(dboxPort >= 0)
+		if(isDBox)
 			log.IsFileMode = true;
 		log.FileName = record.BaseFileName + ".log";
 
@@ -120,7 +121,9 @@ class StreamToPs {
 		}
 
 		IRecordControl control;
-		if(dboxPort >= 0)
+		if(isDBox && dboxPort == 0)
+			control = new DBoxRecordControl(record);
+		else if(isDBox)
 			control = new DBoxRecordControl(record,dboxPort);
 		else if(isTimer)
 			control = new TimerRecordControl(startTime,endTime,record);

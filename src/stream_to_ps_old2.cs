@@ -532,6 +532,7 @@ class DBoxRecordControl:IRecordControl {
 	private bool ParseStartCommand(byte[] message,int length) {
 		int nAudio = 0;
 		string xml = Encoding.UTF8.GetString(message,0,length);
+		xml = Regex.Replace(xml,"<audio\\b[^>]*>",new MatchEvaluator(CorrectAudioTag));
 		try {
 			XmlTextReader reader = new XmlTextReader(new StringReader(xml));
 			reader.XmlResolver = null;

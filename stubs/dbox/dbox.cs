@@ -274,12 +274,12 @@ class DBox {
 		int[] ids = StreamIds();
 		StringBuilder xml = new StringBuilder("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<box>\n<record command=\"record\">\n");
 		xml.AppendFormat("<channelname>Stand-in</channelname>\n<epgtitle>{0}</epgtitle>\n",title);
-		xml.AppendFormat("<onidsid>{0}</onidsid>\n",0x10000 | ServiceId);
 		xml.AppendFormat("<videopid>{0}</videopid>\n<audiopids>\n",ids.Length > 0 && ids[0] >= 0xe0 ? ids[0] : 0);
 		foreach(int id in ids)
 			if(id < 0xe0)
 				xml.AppendFormat("<audio pid=\"{0}\" name=\"{0:x3}\">\n",id);
-		xml.Append("</audiopids>\n<vtxtpid>32</vtxtpid>\n</record>\n</box>\n");
+		xml.Append("</audiopids>\n<vtxtpid>32</vtxtpid>\n");
+		xml.AppendFormat("<onidsid>{0}</onidsid>\n</record>\n</box>\n",0x10000 | ServiceId);
 		SendCommand(host,port,xml.ToString());
 		Thread.Sleep(seconds * 1000);
 		SendCommand(host,port,"<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<box>\n<record command=\"stop\"/>\n</box>\n");
