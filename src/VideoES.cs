@@ -74,34 +74,33 @@ class VideoES : IEsStream
     blocks.Clear() ;
     pictureCount = 0 ;
     isFormatChange = false ;
-    if ( nextBlock != null )
-    {
-      blocks.Add( nextBlock ) ;
-      nextBlock = null ;
-    }
 
     for (;;)
     {
-      int length = pes.Read( readBuffer, 0 ) ;
-      if ( length == 0 )
+      Block b = nextBlock ;
+      nextBlock = null ;
+      if ( b == null )
       {
-        isEnd = true ;
-        break ;
-      }
-      Block b = new Block( readBuffer, length, pes.GetPTS() ) ;
-      if ( length < 8 )
-        continue ;
-
-      // blocks before the first sequence header are dropped
-      if ( lastSequenceHeader == null && b.StartCode != 0xb3 )
-        continue ;
-      if ( b.StartCode == 0xb3 )
-      {
-        if ( pictureCount > 0 )
+        int length = pes.Read( readBuffer, 0 ) ;
+        if ( length == 0 )
         {
-          nextBlock = b ;
+          isEnd = true ;
           break ;
         }
+        b = new Block( readBuffer, length, pes.GetPTS() ) ;
+        // blocks before the first sequence header are dropped
+        if ( length < 8 || lastSequenceHeader == null && b.StartCode != 0xb3 )
+          continue ;
+      }
+
+      // a sequence or GOP header after a picture begins the next cycle
+      if ( b.StartCode != 0x00 && pictureCount > 0 )
+      {
+        nextBlock = b ;
+        break ;
+      }
+      if ( b.StartCode == 0xb3 )
+      {
         for ( int a = 4 ; lastSequenceHeader != null && a < 8 ; a++ )
           if ( lastSequenceHeader[a] != b.Buffer[a] )
             isFormatChange = true ;
@@ -109,11 +108,6 @@ class VideoES : IEsStream
         int frameRateCode = b.Buffer[7] & 0x0f ;
         if ( frameRateCode >= 1 && frameRateCode <= 8 )
           frameCycles = frameCyclesTable[ frameRateCode ] ;
-      }
-      else if ( b.StartCode == 0xb8 && pictureCount > 0 )
-      {
-        nextBlock = b ;
-        break ;
       }
       blocks.Add( b ) ;
       if ( b.StartCode == 0x00 )

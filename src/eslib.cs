@@ -217,7 +217,7 @@ abstract class AudioES
         LastFrame.PTS.Cycles = pts.Cycles ;
         
         // rewind pts
-        for (int a = absWritePos - 1 ; a >= startAbsWritePos ; a-- )
+        for (int a = absWritePos - 2 ; a >= startAbsWritePos ; a-- )
           GetFrame(a).PTS.Cycles = GetFrame(a+1).PTS.Cycles - GetFrame(a).Duration ;
         
         GetFrame(startAbsWritePos).IsResync = true ;
