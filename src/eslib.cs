@@ -535,6 +535,10 @@ class AC3Frame : AudioFrame
     if ( frameSizeCode > 37 )
       return -3 ;
 
+    // 640 kBit/s at 32kHz doesn't fit the frame buffer
+    if ( this.Length > this.buffer.Length )
+      return -4 ;
+
     // Positive means more bytes are needed; negative means too much was read.
     return this.Length - readLength ;
   }

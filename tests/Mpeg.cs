@@ -153,7 +153,7 @@ static class Mpeg
 class Run : IDisposable
 {
   public readonly string Dir = Path.Combine(Path.GetTempPath(), "stream_to_ps_" + Guid.NewGuid().ToString("N"));
-  readonly List<Process> started = new List<Process>();
+  readonly List<Program> programs = new List<Program>();
 
   public Run() { Directory.CreateDirectory(Dir); }
 
@@ -161,7 +161,14 @@ class Run : IDisposable
 
   public void Write(string name, byte[] data) { File.WriteAllBytes(Full(name), data); }
 
-  public byte[] Read(string name) { return File.ReadAllBytes(Full(name)); }
+  public byte[] Read(string name)
+  {
+    var outputs = new StringBuilder();
+    foreach (var p in programs)
+      outputs.Append(p.Text);
+    Assert.True(File.Exists(Full(name)), name + " not written:\n" + outputs);
+    return File.ReadAllBytes(Full(name));
+  }
 
   public class Program
   {
@@ -202,7 +209,7 @@ class Run : IDisposable
     p.Process.Start();
     p.Process.BeginOutputReadLine();
     p.Process.BeginErrorReadLine();
-    started.Add(p.Process);
+    programs.Add(p);
     return p;
   }
 
@@ -216,8 +223,8 @@ class Run : IDisposable
 
   public void Dispose()
   {
-    foreach (var p in started)
-      try { if (!p.HasExited) p.Kill(); } catch (InvalidOperationException) { }
+    foreach (var p in programs)
+      try { if (!p.Process.HasExited) p.Process.Kill(); p.Process.WaitForExit(); } catch (InvalidOperationException) { }
     try { Directory.Delete(Dir, true); } catch (IOException) { }
   }
 }
