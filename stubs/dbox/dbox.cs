@@ -228,6 +228,7 @@ class DBox {
 		}
 
 		void SendStreams() {
+			Thread.Sleep(200);	// the recorder gets ready to receive
 			int[] streamPackets;
 			ArrayList datagrams = BuildDatagrams(out streamPackets);
 			// the recorder reads a stream up to its highest packet number: one empty packet more for
