@@ -88,8 +88,8 @@ class StreamToPs {
 				default: throw new ArgumentException(args[i]);
 				}
 			}
-			if(files == null && !isDBox && !record.IsHost)
-				throw new ArgumentException("-host");
+			if(files == null && !isDBox && !record.IsHost || files != null && files.Length == 0)
+				throw new ArgumentException("no -host and no -file");
 		} catch(Exception) {
 			Console.Write(usage);
 			return 1;
@@ -106,10 +106,6 @@ class StreamToPs {
 					streams[i] = new FileStream(files[i],FileMode.Open,FileAccess.Read);
 			} catch(Exception e) {
 				Console.Write("{0}\n{1}",e.Message,usage);
-				return 1;
-			}
-			if(files.Length == 0) {
-				Console.Write(usage);
 				return 1;
 			}
 			record.SetFileMode(streams);
