@@ -199,37 +199,25 @@ class VideoES : IEsStream
   // one write per picture with the header blocks before it
   public void Write( ESSplitWriter s )
   {
-    int first = 0 ;
+    MemoryStream unit = new MemoryStream() ;
     int decodePos = 0 ;
-    for ( int a = 0 ; a < blocks.Count ; a++ )
+    foreach ( Block b in blocks )
     {
-      Block b = (Block)blocks[a] ;
       if ( b.StartCode == 0xb8 && packetList.Record.IsRewriteGopTimeCodes )
         SetTimeCode( b ) ;
+      unit.Write( b.Buffer, 0, b.Buffer.Length ) ;
       if ( b.StartCode != 0x00 )
         continue ;
 
-      int length = 0 ;
-      for ( int c = first ; c <= a ; c++ )
-        length += ((Block)blocks[c]).Buffer.Length ;
-      byte[] buffer = new byte[ length ] ;
-      length = 0 ;
-      for ( int c = first ; c <= a ; c++ )
-      {
-        byte[] data = ((Block)blocks[c]).Buffer ;
-        Array.Copy( data, 0, buffer, length, data.Length ) ;
-        length += data.Length ;
-      }
-
       s.IddWriter.Write( iddPos ) ;
       s.IddWriter.Write( (byte)b.PictureCodingType ) ;
-      s.Write( buffer, 0, length, sortDts, ( b.TemporalReference + 1 - decodePos ) * frameCycles, b.PictureCodingType == 2 ) ;
+      s.Write( unit.GetBuffer(), 0, (int)unit.Length, sortDts, ( b.TemporalReference + 1 - decodePos ) * frameCycles, b.PictureCodingType == 2 ) ;
 
-      iddPos += length ;
+      iddPos += unit.Length ;
       sortDts += frameCycles ;
       frameCount++ ;
       decodePos++ ;
-      first = a + 1 ;
+      unit.SetLength( 0 ) ;
     }
   }
 
