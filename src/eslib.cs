@@ -800,8 +800,8 @@ class ESSync
     }
     
 foundPrimaryStream:    
-    // continue if sync success
-    if ( FindSync( primaryStream ) == PSPackList.Data.None )
+    // only a video stream carries the sync; any other first stream is written unsynced
+    if ( FindSync( primaryStream ) != PSPackList.Data.Video )
     {
       WriteUnsynced() ;
       goto exitWriter ;

@@ -25,6 +25,20 @@ public class FileConversionTests
   }
 
   [Fact]
+  public void ConvertsAudioOnlyUnsynced()
+  {
+    using (var run = new Run())
+    {
+      run.Write("a.pes", Mpeg.Bytes(Mpeg.Mp2(100)));
+      Assert.Contains(run.Full("rec_01_00.mp2"), run.Recorder("-o rec -minsync 1 -file a.pes"));
+      byte[] mp2 = run.Read("rec_01_00.mp2");
+      Assert.InRange(mp2.Length, 98 * 768, 100 * 768);
+      for (int i = 0; i < mp2.Length; i += 768)
+        Assert.True(mp2[i] == 0xff && mp2[i + 1] == 0xfd && mp2[i + 2] == 0xc4, "frame at " + i);
+    }
+  }
+
+  [Fact]
   public void ConvertsAc3AndDvdAc3()
   {
     using (var run = new Run())
