@@ -99,6 +99,7 @@ class DBox {
 		int spktBufNum;
 		int[] pids;
 		byte[][][] rounds;	// last round's datagrams per super packet buffer
+		Queue resends = new Queue();	// datagrams asked for again, sent in sequence by the sending loop
 		bool isStopped = false;
 		Socket udp = new Socket(AddressFamily.InterNetwork,SocketType.Dgram,ProtocolType.Udp);
 		IPEndPoint target;
@@ -172,7 +173,7 @@ class DBox {
 				lock(rounds) {
 					for(int pos = 0;pos < 256 && pos < w[2].Length;++pos)
 						if(w[2][pos] == 'y' && rounds[buf][pos] != null)
-							udp.SendTo(rounds[buf][pos],target);
+							resends.Enqueue(rounds[buf][pos]);
 				}
 			} else if(w[0] == "STOP") {
 				isStopped = true;
@@ -240,6 +241,7 @@ class DBox {
 			int fullSuperPackets = datagrams.Count / 256 * 256;
 			DateTime start = DateTime.Now;
 			for(int j = 0;j < datagrams.Count && !isStopped;++j) {
+				SendResends();
 				byte[] datagram = (byte[])datagrams[j];
 				int pos = j % 256;
 				int buf = j / 256 % spktBufNum;
@@ -268,6 +270,16 @@ class DBox {
 					Thread.Sleep(wait);
 			}
 			Console.WriteLine("sent {0} datagrams",datagrams.Count);
+			while(!isStopped) {	// resends asked for after the last datagram
+				SendResends();
+				Thread.Sleep(10);
+			}
+		}
+
+		void SendResends() {
+			lock(rounds)
+				while(resends.Count > 0)
+					udp.SendTo((byte[])resends.Dequeue(),target);
 		}
 	}
 
