@@ -126,7 +126,7 @@ internal class VideoPack : PSPack {
     buffer[2] = 1;
     buffer[3] = (byte)(0xe0 | streamNum);
     buffer[6] = 0x80;
-    buffer[7] = 0xc0;
+    buffer[7] = 0;
     // No header data, so no timestamps.
     buffer[8] = 0;
   }

@@ -53,9 +53,13 @@ internal class PSPackList : ISplitWriter {
   }
 
   public void Read (PSMuxer mux) {
-    // The partly filled last pack is not handed over; it keeps filling on the next Write.
+    // The partly filled last pack is not handed over; it moves to the front and keeps filling on
+    // the next Write.
     for (int i = 0; i < packNum; i++)
       mux.Read(packList[i]);
+    PSPack lastPack = packList[packNum];
+    packList[packNum] = packList[0];
+    packList[0] = lastPack;
     packNum = 0;
   }
 

@@ -10,7 +10,7 @@ internal class PackHeader {
   public void Write(ISplitWriter s, SystemClockReference scr, int packStuffingLength) {
     if (packStuffingLength > 7 || packStuffingLength <0)
       throw new ArgumentOutOfRangeException("illegal packStuffingLength");
-    buffer[13] = (byte)packStuffingLength;
+    buffer[13] = (byte)(0xf8 | packStuffingLength);
     scr.Write(buffer, 4);
     s.Write(buffer, 0, Length + packStuffingLength);
   }

@@ -139,8 +139,8 @@ class FirstAC3Pack:PSPack {
 			this.sortCycles = sortCycles;
 		else if(pts.Cycles == 0) {
 			pts.Cycles = sortCycles/7000;
-			buffer[19] = (byte)(usedLength >> 8);
-			buffer[20] = (byte)(usedLength & 0xff);
+			this.buffer[19] = (byte)(usedLength >> 8);
+			this.buffer[20] = (byte)(usedLength & 0xff);
 		}
 		int l;
 		if(Length - usedLength - length >= 0) l = length;
@@ -148,15 +148,15 @@ class FirstAC3Pack:PSPack {
 		Array.Copy(buffer,offset,this.buffer,dataOffset + usedLength,l);
 		if(l == length && pts.Cycles == 0) {
 			pts.Cycles = this.sortCycles/7000;
-			buffer[19] = 0;
-			buffer[20] = 0;
+			this.buffer[19] = 0;
+			this.buffer[20] = 0;
 		}
 		usedLength += l;
 		return l;
 	}
 	public override void Write(ISplitWriter s,SystemClockReference scr) {
-		buffer[4] = (byte)((usedLength + 11) >> 8);
-		buffer[5] = (byte)((usedLength + 11) & 0xff);
+		buffer[4] = (byte)((usedLength + 15) >> 8);
+		buffer[5] = (byte)((usedLength + 15) & 0xff);
 		pts.Write(buffer,9,0x20);
 		int n = Length - usedLength;
 		if(n <= 7) {	// packheader at front
@@ -180,7 +180,7 @@ class FirstAC3Pack:PSPack {
 }
 
 class AC3Pack:PSPack {
-	public const int Length = 2017;
+	public const int Length = 2016;
 	public AC3Pack(int streamNum) {
 		if(streamNum > 15) throw new ArgumentOutOfRangeException("AC3StreamNum too large");
 		packHeader = new PackHeader();
@@ -202,8 +202,8 @@ class AC3Pack:PSPack {
 			this.sortCycles = sortCycles;
 		else if(this.pts.Cycles == 0) {
 			this.pts.Cycles = sortCycles/7000;
-			buffer[16] = (byte)(usedLength >> 8);
-			buffer[dataOffset] = (byte)(usedLength & 0xff);
+			this.buffer[16] = (byte)(usedLength >> 8);
+			this.buffer[17] = (byte)(usedLength & 0xff);
 		}
 		int l;
 		if(Length - usedLength - length >= 0) l = length;
@@ -211,15 +211,15 @@ class AC3Pack:PSPack {
 		Array.Copy(buffer,offset,this.buffer,dataOffset + usedLength,l);
 		if(l == length && this.pts.Cycles == 0) {
 			this.pts.Cycles = this.sortCycles/7000;
-			buffer[16] = 0;
-			buffer[dataOffset] = 0;
+			this.buffer[16] = 0;
+			this.buffer[17] = 0;
 		}
 		usedLength += l;
 		return l;
 	}
 	public override void Write(ISplitWriter s,SystemClockReference scr) {
-		buffer[4] = (byte)((usedLength + 11) >> 8);
-		buffer[5] = (byte)((usedLength + 11) & 0xff);
+		buffer[4] = (byte)((usedLength + 12) >> 8);
+		buffer[5] = (byte)((usedLength + 12) & 0xff);
 		pts.Write(buffer,9,0x20);
 		int n = Length - usedLength;
 		if(n <= 7) {	// packheader at front
@@ -238,6 +238,6 @@ class AC3Pack:PSPack {
 	private PackHeader packHeader;
 	private PaddingPacket paddingPacket;
 	private TimeStamp pts;
-	private const int dataOffset = 0x11;
+	private const int dataOffset = 0x12;
 	private int usedLength = 0;
 }
