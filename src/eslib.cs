@@ -181,9 +181,9 @@ abstract class AudioES
       }
       
       
-      // A frame whose HashCode differs from the previous one marks a format change; HashCode packs
-      // mode, bitrate and sample rate.
-      if ( LastFrame.HashCode != GetFrame( absWritePos).HashCode && absWritePos != 0 ) 
+      // A frame whose FormatCode differs from the previous one marks a format change; it packs
+      // mode, bitrate and sample rate, without the padding that only sets the frame length.
+      if ( LastFrame.FormatCode != GetFrame( absWritePos).FormatCode && absWritePos != 0 ) 
          isFormatChange = true ;
 
       // look at the next pts
@@ -323,6 +323,9 @@ abstract class AudioFrame
   public abstract int ParseFrame( int readLength ) ;
   
   public abstract int HashCode { get ; set ; }
+
+  // HashCode less the bit that pads the frame by one byte or word
+  public abstract int FormatCode { get ; }
   
   public void Write( ISplitWriter dataStream, long sortDts ) 
   {
@@ -465,6 +468,8 @@ class MP2Frame : AudioFrame
       return modeIndex << 7 | bitRateIndex << 2 | sampleRateIndex ;
     }
   }
+
+  public override int FormatCode { get { return HashCode & ~( 1 << 2 ) ; } }
     
   public override string ToString()
   {
@@ -558,6 +563,8 @@ class AC3Frame : AudioFrame
       return audioCodingMode << 8 | sampleRateCode << 6 | frameSizeCode ;
     }
   }
+
+  public override int FormatCode { get { return HashCode & ~1 ; } }
 
   public override int Length
   {
@@ -895,11 +902,12 @@ exitWriter:
       }
     }
     while ( !record.IsStopped && !isEmpty ) ;
-    // Closes the index of every opened stream once writing stops.
+    // Closes the index of every opened stream still active once writing stops; an ended stream
+    // closed its index when it ended.
     for ( int a = 0 ; a < record.Streams.List.Length ; a++ )
     {
       pl = record.Streams.List[a] ;
-      if ( pl.Writer != null )
+      if ( pl.Writer != null && pl.IsActive )
         pl.InAVStream.WriteIddLast( (ESSplitWriter)( pl.Writer ) ) ;
     }
   }

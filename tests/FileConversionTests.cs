@@ -78,6 +78,12 @@ public class FileConversionTests
       byte[] second = run.Read("audio_02_00.mp2");
       Assert.Equal(0xb4, second[second.Length - 672 + 2]);
       Assert.StartsWith("| [0:0:0.0 closed] I0 P3 B1 B2 |", Mpeg.Pictures(run.Read("audio_02_00.mpv")));
+
+      // padding that alternates at 44.1 kHz is no format change
+      run.Write("a.pes", Mpeg.Bytes(Mpeg.Mp2(100, is44kHz: true)));
+      run.Recorder("-o padded -skip 0 -minsync 1 -asplit 0 -file v.pes a.pes");
+      Assert.True(run.Read("padded_01_00.mp2").Length > 0);
+      Assert.False(File.Exists(run.Full("padded_02_00.mp2")));
     }
   }
 

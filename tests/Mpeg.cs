@@ -69,8 +69,9 @@ static class Mpeg
     return list;
   }
 
-  // MPEG audio layer II, 48 kHz: 0xc4 256 kBit/s (768 bytes), 0xb4 224 kBit/s (672 bytes)
-  public static List<KeyValuePair<long, byte[]>> Mp2(int frames, int changeFrame = -1)
+  // MPEG audio layer II, 48 kHz: 0xc4 256 kBit/s (768 bytes), 0xb4 224 kBit/s (672 bytes);
+  // 44.1 kHz: 0xc0 256 kBit/s (835 bytes), every other frame padded (0xc2, 836 bytes)
+  public static List<KeyValuePair<long, byte[]>> Mp2(int frames, int changeFrame = -1, bool is44kHz = false)
   {
     var list = new List<KeyValuePair<long, byte[]>>();
     for (int f = 0; f < frames; f += 2)
@@ -79,9 +80,10 @@ static class Mpeg
       for (int i = f; i < f + 2; i++)
       {
         bool changed = changeFrame >= 0 && i >= changeFrame;
-        payload.Write(Fill(new byte[] { 0xff, 0xfd, (byte)(changed ? 0xb4 : 0xc4), 0x04 }, changed ? 672 : 768), 0, changed ? 672 : 768);
+        int length = is44kHz ? 835 + i % 2 : changed ? 672 : 768;
+        payload.Write(Fill(new byte[] { 0xff, 0xfd, (byte)(is44kHz ? 0xc0 | i % 2 << 1 : changed ? 0xb4 : 0xc4), 0x04 }, length), 0, length);
       }
-      long pts = Start + f * 2160;
+      long pts = Start + f * (is44kHz ? 1152 * 90000L / 44100 : 2160);
       list.Add(new KeyValuePair<long, byte[]>(pts, Pes(0xc0, pts, payload.ToArray())));
     }
     return list;
