@@ -17,16 +17,20 @@ internal class ParsePat {
     byte[]  buffer = new byte[1000];
     TcpClient client;
     client = new TcpClient();
-    client.Connect(record.DBoxIPAddress, 31338);
-    NetworkStream stream;
-    stream = client.GetStream();
-    byte[] writeBuffer = Encoding.ASCII.GetBytes(requestString);
-    stream.Write(writeBuffer, 0, writeBuffer.Length);
-    // Assumes a 42-byte header and that each Read fills the requested count; a short read shifts
-    // the section.
-    stream.Read(buffer, 0, 42); // Skip HTTP Header
-    stream.Read(buffer, 0, 256);
-    client.Close();
+    try {
+      client.Connect(record.DBoxIPAddress, 31338);
+      NetworkStream stream;
+      stream = client.GetStream();
+      byte[] writeBuffer = Encoding.ASCII.GetBytes(requestString);
+      stream.Write(writeBuffer, 0, writeBuffer.Length);
+      // Assumes a 42-byte header and that each Read fills the requested count; a short read shifts
+      // the section.
+      stream.Read(buffer, 0, 42); // Skip HTTP Header
+      stream.Read(buffer, 0, 256);
+    }
+    finally {
+      client.Close();
+    }
 
     ProgramAssociationSection pas = new ProgramAssociationSection();
     // Offset 1 skips the byte preceding the table id.

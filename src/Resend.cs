@@ -54,7 +54,7 @@ class Resend
 
   /// <summary>
   /// Samples record.PacketCount every interval to find the peak rate. It runs until TcpSender
-  /// aborts it on stop.
+  /// aborts it on stop or when the connection to the box fails.
   /// </summary>
   void DataRate ()
   {
@@ -155,6 +155,7 @@ class Resend
           catch (SocketException)
           {
             record.Log.Write ("TcpSender: connection to dbox interrupted\n");
+            dataRateThread.Abort ();
             return;
           }
 

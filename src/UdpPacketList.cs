@@ -45,9 +45,10 @@ internal class UdpPacketList : PacketList {
       return packet;
 
     int writePos = packet.StreamPacket;
-    // Updated before the window check, so even a rejected packet moves the write edge forward.
-    if (maxWritePos < writePos)
-      maxWritePos = writePos;
+    // Updated before the window check, so even a rejected packet moves the write edge forward. The
+    // edge is one past the highest packet number written.
+    if (maxWritePos <= writePos)
+      maxWritePos = writePos + 1;
     // Accepted window is [absReadPos, absReadPos + length). Example: length 100, absReadPos 250
     // accepts 250..349; anything else is dropped and counted as overflow.
     if (writePos < absReadPos || writePos >= absReadPos + packetList.Length) {

@@ -192,6 +192,8 @@ class Record {
 			Log.Write(string.Format(
 				"Record.Start: can't establish network connection\n{0}\n",
 				e.ToString()));
+			if(TcpSocket != null)
+				TcpSocket.Close();
 			IsStopped = true;
 			return false;
 		}
@@ -207,7 +209,7 @@ class Record {
 		do {
 			int l = TcpSocket.Receive(buffer);
 			response = Encoding.ASCII.GetString(buffer,0,l);
-			bool isExit = false;
+			bool isExit = l == 0;	// the box closed the connection
 			foreach(string s2 in response.Split('\n')) {
 				if(s2 == "")
 					continue;
@@ -218,10 +220,13 @@ class Record {
 					isUdpAddressReceived = true;
 			}
 			if(isExit) {
+				TcpSocket.Close();
 				IsStopped = true;
 				return false;
 			}
 		} while(!isUdpAddressReceived);
+		// start accept timer before the first packet can arrive
+		resend = new Resend(this);
 		// start udp receive thread
 		udpReceiveThread = new Thread(new ThreadStart(UdpReceiver));
 		udpReceiveThread.Priority = ThreadPriority.Highest;
@@ -233,8 +238,6 @@ class Record {
 		Log.Write("to DBox: START\n");
 		b = Encoding.ASCII.GetBytes("START\n");
 		TcpSocket.Send(b,0,b.Length,SocketFlags.None);
-		// start accept timer
-		resend = new Resend(this);
 		return true;
 	}
 
@@ -324,8 +327,11 @@ class Record {
 				break;
 		}
 		IsStopped = true;
-		udpReceiveThread.Abort();
-		tcpReceiveThread.Abort();
+		// both receive with a 3 second timeout and end by themselves, closing their sockets
+		if(!udpReceiveThread.Join(5000))
+			udpReceiveThread.Abort();
+		if(!tcpReceiveThread.Join(5000))
+			tcpReceiveThread.Abort();
 	}
 }
 
@@ -442,7 +448,9 @@ class DBoxRecordControl:IRecordControl {
 				if(ParseStartCommand(buffer,length))
 					break;
 			}
+			fromDBoxSocket.Close();
 		}
+		fromDBoxSocket.Close();
 		// build *.xml and *.log file name
 		if(record.BaseFileName == "stream")
 			record.BaseFileName = "";
@@ -478,8 +486,10 @@ class DBoxRecordControl:IRecordControl {
 		xmlFile.Write(buffer,0,length);
 		xmlFile.Close();
 		// start record
-		if(!record.Start())
+		if(!record.Start()) {
+			listenSocket.Close();
 			return false;
+		}
 		waitStopThread = new Thread(new ThreadStart(WaitStop));
 		waitStopThread.Start();
 		return true;
@@ -511,9 +521,12 @@ class DBoxRecordControl:IRecordControl {
 					&& buffer[t] != (byte)'\n'
 					&& buffer[t] != (byte)'\r')
 						buffer[t] = (byte)' ';
-				if(ParseStopCommand(buffer,length))
+				if(ParseStopCommand(buffer,length)) {
+					fromDBoxSocket.Close();
 					break;
+				}
 			}
+			fromDBoxSocket.Close();
 		}
 		listenSocket.Close();
 		record.Stop();

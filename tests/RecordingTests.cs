@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Xunit;
@@ -57,6 +58,21 @@ public class RecordingTests
       Assert.StartsWith("| [0:0:0.0 closed] I0 P3 B1 B2 | [0:0:0.0] I2 B0 B1 P5 B3 B4 |", pictures);
       Assert.Equal(15, pictures.Split('|').Length - 1);
       Mpeg.AssertCovers(pictures, run.Read("rec_01_00.mp2").Length / 768, 2160);
+    }
+  }
+
+  [Fact]
+  public void FailsWhenTheBoxClosesTheConnection()
+  {
+    using (var run = new Run())
+    {
+      var listener = new TcpListener(IPAddress.Loopback, 31350);
+      listener.Start();
+      var recorder = run.Start("stream_to_ps.exe", Network + " -o rec");
+      using (Socket box = listener.AcceptSocket())
+        box.Receive(new byte[1000]);
+      listener.Stop();
+      Assert.Equal(1, recorder.Exit(10));
     }
   }
 

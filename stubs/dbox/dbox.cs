@@ -184,11 +184,11 @@ class DBox {
 		}
 
 		// the data of every stream cut into datagrams, interleaved as the PES packets come in the file
-		ArrayList BuildDatagrams(out int[] streamPackets) {
+		ArrayList BuildDatagrams() {
 			ArrayList datagrams = new ArrayList();
 			int streamCount = isTransportStream ? 1 : pids.Length;
 			MemoryStream[] data = new MemoryStream[streamCount];
-			streamPackets = new int[streamCount];
+			int[] streamPackets = new int[streamCount];
 			for(int s = 0;s < streamCount;++s)
 				data[s] = new MemoryStream();
 			if(isTransportStream)
@@ -230,12 +230,7 @@ class DBox {
 
 		void SendStreams() {
 			Thread.Sleep(200);	// the recorder gets ready to receive
-			int[] streamPackets;
-			ArrayList datagrams = BuildDatagrams(out streamPackets);
-			// the recorder reads a stream up to its highest packet number: one empty packet more for
-			// each stream, the one of stream 0 with the status StreamLast
-			for(int s = streamPackets.Length - 1;s >= 0;--s)
-				datagrams.Add(Datagram(s,streamPackets[s]));
+			ArrayList datagrams = BuildDatagrams();
 			((byte[])datagrams[datagrams.Count - 1])[1] = 2;	// StreamLast
 			// the last super packet is never completed, so the recorder can't ask for its resends
 			int fullSuperPackets = datagrams.Count / 256 * 256;
