@@ -212,7 +212,7 @@ internal abstract class PES {
 	firstPts = retPts;
       else
 	if (retPts.Cycles + 63504000000L < firstPts.Cycles)
-	  retPts.Cycles += 1683627180032L;
+	  retPts.Cycles += TimeStamp.OverflowOffset;
     }
     return retPts;
   }

@@ -36,17 +36,17 @@ internal class PSPackList : ISplitWriter {
       packList[0] = new FirstVideoPack(streamNum);
       // packetNum must be at least 700 for video or 100 for audio. Slots past those, and every
       // slot for Other and None, stay null.
-      for (int i = 1; i < 700; i++)
+      for (int i = 1; i < PSMuxer.VideoStreamFactor; i++)
 	packList[i] = new VideoPack(streamNum);
       break;
     case Data.MP2:
       packList[0] = new FirstMP2Pack(streamNum);
-      for (int i = 1; i < 100; i++)
+      for (int i = 1; i < PSMuxer.AudioStreamFactor; i++)
 	packList[i] = new MP2Pack(streamNum);
       break;
     case Data.AC3:
       packList[0] = new FirstAC3Pack(streamNum);
-      for (int i = 1; i < 100; i++)
+      for (int i = 1; i < PSMuxer.AudioStreamFactor; i++)
 	packList[i] = new AC3Pack(streamNum);
       break;
     }

@@ -3,7 +3,7 @@ internal class PaddingPacket {
   private byte[] buffer;
 
   public PaddingPacket() {
-    buffer = new byte[0x800];
+    buffer = new byte[PSPack.Length];
     buffer[0] = 0;
     buffer[1] = 0;
     buffer[2] = 1;

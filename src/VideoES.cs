@@ -50,7 +50,7 @@ class VideoES : IEsStream
   private long frameCycles = 705600 ;
   private long startCycles = 0 ;
   private long endCycles = 0 ;
-  private long sortDts = 8467200L ;
+  private long sortDts = PSMuxer.FirstDts ;
   private long iddPos = 0 ;
   private long frameCount = 0 ;
 
@@ -228,7 +228,7 @@ class VideoES : IEsStream
 
   public void Split()
   {
-    sortDts = 8467200L ;
+    sortDts = PSMuxer.FirstDts ;
     iddPos = 0L ;
     frameCount = 0 ;
   }

@@ -57,7 +57,7 @@ abstract class AudioES
     errorCycles = 0 ;
     // Split restarts the decode timestamps and index position for each new output file and drops
     // the carried audio/video rounding error.
-    sortDts = 8467200L ;
+    sortDts = PSMuxer.FirstDts ;
     iddPos = 0L ;
   }
   
@@ -118,7 +118,7 @@ abstract class AudioES
     return ;
   }
 
-  long sortDts = 8467200L ;
+  long sortDts = PSMuxer.FirstDts ;
   
   // returns an element at an absolute position in frameList
   private AudioFrame GetFrame( int absPos ) 
@@ -483,7 +483,7 @@ class MP2Frame : AudioFrame
   /// <summary>
   /// Durations are in units of 17640000 per second; 1152 samples at 48000 Hz gives 423360.
   /// </summary>
-  public override long Duration { get { return ( 1152 * 17640000L ) / sampleRate[ sampleRateIndex ] ; } }
+  public override long Duration { get { return ( 1152 * TimeStamp.CyclesPerSecond ) / sampleRate[ sampleRateIndex ] ; } }
 } ;
 
 
@@ -580,7 +580,7 @@ class AC3Frame : AudioFrame
   /// <summary>
   /// 1536 samples a frame; 564480 cycles at 48000 Hz.
   /// </summary>
-  public override long Duration { get { return ( 1536 * 17640000L ) / sampleRate[ sampleRateCode ] ; } }
+  public override long Duration { get { return ( 1536 * TimeStamp.CyclesPerSecond ) / sampleRate[ sampleRateCode ] ; } }
 } ;
 
 

@@ -23,13 +23,13 @@ class FirstMP2Pack:PSPack {
 		if(this.sortCycles == 0)
 			this.sortCycles = sortCycles;
 		else if(pts.Cycles == 0)
-			pts.Cycles = sortCycles/7000;
+			pts.Cycles = sortCycles/PSMuxer.SortFactor;
 		int l;
 		if(Length - usedLength - length >= 0) l = length;
 		else l = Length - usedLength;
 		Array.Copy(buffer,offset,this.buffer,dataOffset + usedLength,l);
 		if(l == length && pts.Cycles == 0)
-			pts.Cycles = this.sortCycles/7000;
+			pts.Cycles = this.sortCycles/PSMuxer.SortFactor;
 		usedLength += l;
 		return l;
 	}
@@ -78,13 +78,13 @@ class MP2Pack:PSPack {
 		if(this.sortCycles == 0)
 			this.sortCycles = sortCycles;
 		else if(pts.Cycles == 0)
-			pts.Cycles = sortCycles/7000;
+			pts.Cycles = sortCycles/PSMuxer.SortFactor;
 		int l;
 		if(Length - usedLength - length >= 0) l = length;
 		else l = Length - usedLength;
 		Array.Copy(buffer,offset,this.buffer,dataOffset + usedLength,l);
 		if(l == length && pts.Cycles == 0)
-			pts.Cycles = this.sortCycles/7000;
+			pts.Cycles = this.sortCycles/PSMuxer.SortFactor;
 		usedLength += l;
 		return l;
 	}
@@ -138,7 +138,7 @@ class FirstAC3Pack:PSPack {
 		if(this.sortCycles == 0)
 			this.sortCycles = sortCycles;
 		else if(pts.Cycles == 0) {
-			pts.Cycles = sortCycles/7000;
+			pts.Cycles = sortCycles/PSMuxer.SortFactor;
 			this.buffer[19] = (byte)(usedLength >> 8);
 			this.buffer[20] = (byte)(usedLength & 0xff);
 		}
@@ -147,7 +147,7 @@ class FirstAC3Pack:PSPack {
 		else l = Length - usedLength;
 		Array.Copy(buffer,offset,this.buffer,dataOffset + usedLength,l);
 		if(l == length && pts.Cycles == 0) {
-			pts.Cycles = this.sortCycles/7000;
+			pts.Cycles = this.sortCycles/PSMuxer.SortFactor;
 			this.buffer[19] = 0;
 			this.buffer[20] = 0;
 		}
@@ -201,7 +201,7 @@ class AC3Pack:PSPack {
 		if(this.sortCycles == 0)
 			this.sortCycles = sortCycles;
 		else if(this.pts.Cycles == 0) {
-			this.pts.Cycles = sortCycles/7000;
+			this.pts.Cycles = sortCycles/PSMuxer.SortFactor;
 			this.buffer[16] = (byte)(usedLength >> 8);
 			this.buffer[17] = (byte)(usedLength & 0xff);
 		}
@@ -210,7 +210,7 @@ class AC3Pack:PSPack {
 		else l = Length - usedLength;
 		Array.Copy(buffer,offset,this.buffer,dataOffset + usedLength,l);
 		if(l == length && this.pts.Cycles == 0) {
-			this.pts.Cycles = this.sortCycles/7000;
+			this.pts.Cycles = this.sortCycles/PSMuxer.SortFactor;
 			this.buffer[16] = 0;
 			this.buffer[17] = 0;
 		}
