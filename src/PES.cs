@@ -151,7 +151,7 @@ internal abstract class PES {
     }
     // Protected bytes = PES_packet_length minus the 3 flag/length bytes and the header data, plus
     // 4 for the sync window. Example: 2048 with 5 header bytes gives 2044.
-    protectedLength = ((int)cnt[0] << 8 | cnt[1])
+    protectedLength = (cnt[0] << 8 | cnt[1])
             - (skipLen + 3) + 4;
     // The PTS flag is the top bit of the second flag byte, and the PTS starts at cnt[5].
     if ((cnt[3] & 0x80) == 0x80) {
@@ -251,7 +251,7 @@ internal abstract class PES {
       packetLength = inPacket.UsedLength;
     }
     // The -4 and +4 cancel: 0x07ec protects 2028 bytes.
-    protectedLength = ((int)cnt[0] << 8 | cnt[1]) - 4 + 4;
+    protectedLength = (cnt[0] << 8 | cnt[1]) - 4 + 4;
     remainingProtectedLength = protectedLength;
     sync = (uint)cnt[2] | (uint)cnt[3] << 8
       | (uint)cnt[4] << 16 | (uint)cnt[5] << 24;

@@ -84,8 +84,7 @@ internal class FirstVideoPack : PSPack {
     buffer[5] = (byte)((usedLength + 13) & 0xff);
     pts.Write(buffer, 9, 48);
     dts.Write(buffer, 14, 16);
-    int packStuffingLength;
-    packStuffingLength = Length - usedLength;
+    int packStuffingLength = Length - usedLength;
     // Up to 7 spare bytes become pack stuffing; more become a padding packet, which always gets
     // the 6 bytes it needs. Example: 2000 used leaves 15 of padding.
     if (packStuffingLength <= 7){
@@ -148,8 +147,7 @@ internal class VideoPack : PSPack {
     // The PES length adds only the 3 flag bytes.
     buffer[4] = (byte)((usedLength + 3) >> 8);
     buffer[5] = (byte)((usedLength + 3) & 0xff);
-    int packStuffingLength;
-    packStuffingLength = Length - usedLength;
+    int packStuffingLength = Length - usedLength;
     if (packStuffingLength <= 7){
      packHeader.Write(s, scr, packStuffingLength);
       s.Write(buffer, 0, usedLength + dataOffset);

@@ -15,12 +15,10 @@ internal class ParsePat {
     record.Log.Write("streaming PAT\n");
     String requestString = "GET /0 HTTP/1.0\r\n\r\n";
     byte[]  buffer = new byte[1000];
-    TcpClient client;
-    client = new TcpClient();
+    TcpClient client = new TcpClient();
     try {
       client.Connect(record.DBoxIPAddress, 31338);
-      NetworkStream stream;
-      stream = client.GetStream();
+      NetworkStream stream = client.GetStream();
       byte[] writeBuffer = Encoding.ASCII.GetBytes(requestString);
       stream.Write(writeBuffer, 0, writeBuffer.Length);
       // Assumes a 42-byte header and that each Read fills the requested count; a short read shifts
@@ -34,8 +32,7 @@ internal class ParsePat {
 
     ProgramAssociationSection pas = new ProgramAssociationSection();
     // Offset 1 skips the byte preceding the table id.
-    int ret = pas.Read(buffer, 1);
-    if (ret == 0) {
+    if (pas.Read(buffer, 1) == 0) {
       record.Log.Write("PAT parsing error\n");
       return;
     }

@@ -71,12 +71,10 @@ internal class UdpPacketList : PacketList {
       Record.Log.Write(String.Format("Buffer Overflow Stop: packet count {0}\n", overflowCount,
 				     absReadPos, absReadPos + packetList.Length));
     }
-    int pos;
-    pos = writePos % packetList.Length;
+    int pos = writePos % packetList.Length;
     if (pos >= packetList.Length)
       pos -= packetList.Length;
-    UdpPacket returnPacket;
-    returnPacket = packetList[pos];
+    UdpPacket returnPacket = packetList[pos];
     packetList[pos] = packet;
     packetUsedList[pos]  = true;
     return returnPacket;
@@ -139,8 +137,7 @@ internal class UdpPacketList : PacketList {
     // The returned packet stays in lastReadPacket and is valid only until the next Read. The
     // previous one goes back into the slot as a spare.
     packetUsedList[pos] = false;
-    UdpPacket returnPacket;
-    returnPacket = packetList[pos];
+    UdpPacket returnPacket = packetList[pos];
     packetList[pos] = lastReadPacket;
     lastReadPacket = returnPacket;
     absReadPos++;

@@ -17,7 +17,7 @@ internal class VideoPES : PES, IPesStream {
     for (int i = 0; i < 4; i++)  // mpeg2 doesn't contain the stream id
       dummyBuffer[i] = 0xff;  // with sync 0x000001bb
     // The throwaway Read consumes the first PES header and primes GetPTS.
-    int ret = Read(dummyBuffer, 4);
+    Read(dummyBuffer, 4);
     GetPTS();
   }
 

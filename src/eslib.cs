@@ -109,7 +109,7 @@ abstract class AudioES
     {
       AudioFrame af = frameList[ a % frameList.Length ] ;
 
-      af.Write( (ISplitWriter)s, sortDts ) ;
+      af.Write( s, sortDts ) ;
       s.IddWriter.Write( iddPos ) ;
       
       iddPos += af.Length ;
@@ -256,7 +256,7 @@ abstract class AudioES
         continue ;
       }
 
-      af.Write( (ISplitWriter)s, sortDts ) ;
+      af.Write( s, sortDts ) ;
       s.IddWriter.Write( iddPos ) ;
 
       iddPos += af.Length ;
@@ -853,7 +853,7 @@ exitWriter:
   private void WritePES()
   {
     record.Log.Write( "can't sync - writing pes streames\n" ) ;
-    PESWriter pw = new PESWriter( record, new PESSplitWriterList() ) ;
+    new PESWriter( record, new PESSplitWriterList() ) ;
   }
   private void WriteUnsynced()
   {
@@ -1131,11 +1131,11 @@ class UdpPacket  : Packet
   }
 
   public enum PacketStatus { Standart = 0x00, SPktLast = 0x01, StreamLast = 0x02 } ;
-  public int PacketPos { get { return (int)Buffer[0] ; } }
-  public PacketStatus Status { get { return (PacketStatus)(int)Buffer[1] ; } }
-  public int  SPktBuf { get { return (int)Buffer[2] ; } }
-  public int Stream { get { return (int)Buffer[3] ; } }
-  public int StreamPacket { get { return (int)Buffer[4] << 24 |(int)Buffer[5] << 16 |(int)Buffer[6] << 8|(int)Buffer[7] ; } }
+  public int PacketPos { get { return Buffer[0] ; } }
+  public PacketStatus Status { get { return (PacketStatus)Buffer[1] ; } }
+  public int  SPktBuf { get { return Buffer[2] ; } }
+  public int Stream { get { return Buffer[3] ; } }
+  public int StreamPacket { get { return Buffer[4] << 24 | Buffer[5] << 16 | Buffer[6] << 8 | Buffer[7] ; } }
 } ;
 
 

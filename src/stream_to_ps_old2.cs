@@ -182,9 +182,8 @@ class Record {
 		if(isFileMode)
 			throw new InvalidOperationException("Start() can't be used in FileMode!");
 		// open tcp socket
-		IPEndPoint ipEndPoint;
 		try {
-			ipEndPoint = new IPEndPoint(DBoxIPAddress,TcpPort);
+			IPEndPoint ipEndPoint = new IPEndPoint(DBoxIPAddress,TcpPort);
 			TcpSocket = new Socket(ipEndPoint.AddressFamily,SocketType.Stream,ProtocolType.Tcp);
 			TcpSocket.Connect(ipEndPoint);
 			TcpSocket.SetSocketOption(SocketOptionLevel.Socket,SocketOptionName.ReceiveTimeout,3000);	// 3 secons
