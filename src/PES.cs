@@ -121,16 +121,16 @@ internal abstract class PES {
     int skipLen = 0;
     int headerLen = 5;
     // 300 covers the worst case 5 + 255 + 4 + 3 = 267.
-    byte[] cnt = new byte[300];
-    int cntPos = 0;
+    byte[] header = new byte[300];
+    int headerPos = 0;
 
     while (true) {
       while (inPos < packetLength && headerLen != 0) {
-	cnt[cntPos++] = inBuf[inPos++];
+	header[headerPos++] = inBuf[inPos++];
 	inPacketList.IncCount();
 	headerLen--;
-	if (cntPos == 5) {   // length of pes-header
-	  skipLen = cnt[4]; // isn't correct for private1
+	if (headerPos == 5) {   // length of pes-header
+	  skipLen = header[4]; // isn't correct for private1
 	  if (isDvdPrivate1Stream)
 	    skipLen += 4;  // will be wrong for a long pes header
 	  headerLen = skipLen;
@@ -151,12 +151,12 @@ internal abstract class PES {
     }
     // Protected bytes = PES_packet_length minus the 3 flag/length bytes and the header data, plus
     // 4 for the sync window. Example: 2048 with 5 header bytes gives 2044.
-    protectedLength = (cnt[0] << 8 | cnt[1])
+    protectedLength = (header[0] << 8 | header[1])
             - (skipLen + 3) + 4;
-    // The PTS flag is the top bit of the second flag byte, and the PTS starts at cnt[5].
-    if ((cnt[3] & 0x80) == 0x80) {
+    // The PTS flag is the top bit of the second flag byte, and the PTS starts at header[5].
+    if ((header[3] & 0x80) == 0x80) {
       previousPts = currentPts;
-      currentPts = new TimeStamp(cnt, 5);
+      currentPts = new TimeStamp(header, 5);
     }
     // restore sync
     if (outPos >= 4) {
@@ -171,9 +171,9 @@ internal abstract class PES {
       }
     }
     else if (outPos == 2 || outPos == 3) {
-      sync = (uint)cnt[cntPos - 3] << 8
-	| (uint)cnt[cntPos - 2] << 16
-	| (uint)cnt[cntPos - 1] << 24;
+      sync = (uint)header[headerPos - 3] << 8
+	| (uint)header[headerPos - 2] << 16
+	| (uint)header[headerPos - 1] << 24;
       protectedLength -= 3;
     }
     else {
@@ -231,12 +231,12 @@ internal abstract class PES {
       return;
     }
 
-    byte[] cnt = new byte[10];
-    int cntPos = 0;
+    byte[] header = new byte[10];
+    int headerPos = 0;
 
     while (true) {
-      while (inPos < packetLength && cntPos != 6) {
-	cnt[cntPos++] = inBuf[inPos++];
+      while (inPos < packetLength && headerPos != 6) {
+	header[headerPos++] = inBuf[inPos++];
 	inPacketList.IncCount();
       }
       if (inPos < packetLength)
@@ -251,10 +251,10 @@ internal abstract class PES {
       packetLength = inPacket.UsedLength;
     }
     // The -4 and +4 cancel: 0x07ec protects 2028 bytes.
-    protectedLength = (cnt[0] << 8 | cnt[1]) - 4 + 4;
+    protectedLength = (header[0] << 8 | header[1]) - 4 + 4;
     remainingProtectedLength = protectedLength;
-    sync = (uint)cnt[2] | (uint)cnt[3] << 8
-      | (uint)cnt[4] << 16 | (uint)cnt[5] << 24;
+    sync = (uint)header[2] | (uint)header[3] << 8
+      | (uint)header[4] << 16 | (uint)header[5] << 24;
     return;
   }
 

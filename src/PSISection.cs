@@ -7,8 +7,8 @@ internal abstract class PSISection {
   /// <summary>
   /// Version is bits 1..5 of byte 5 and current_next is bit 0.
   /// </summary>
-  public int VersionNumber { get { return (Byte3 & 0x3e) >> 1; } }
-  public bool IsCurrent { get { return (Byte3 & 0x01) == 0x01; } }
+  public int VersionNumber { get { return (versionAndCurrentNext & 0x3e) >> 1; } }
+  public bool IsCurrent { get { return (versionAndCurrentNext & 0x01) == 0x01; } }
   public int SectionNumber { get { return sectionNumber; } }
   public int LastSectionNumber { get { return lastSectionNumber; } }
 
@@ -29,23 +29,23 @@ internal abstract class PSISection {
     ProgramMap         = 2
   }
 
-  private int Word1;
-  protected int Word2;
-  private int Byte3;
+  private int syntaxAndLength;
+  protected int TableIdExtension;
+  private int versionAndCurrentNext;
   private int sectionNumber;
   private int lastSectionNumber;
   protected int SectionLength;
 
   virtual public int Read(byte[] Buffer, int Offset)
   {
-    Word1 = Buffer[Offset + 1] << 8 | Buffer[Offset + 2];
+    syntaxAndLength = Buffer[Offset + 1] << 8 | Buffer[Offset + 2];
     // The section syntax indicator must be set. SectionLength is the low 12 bits, limited to 1021.
-    if ((Word1 & 0x8000) != 0x8000) return 0;
-    SectionLength = Word1 & 0x0fff;
+    if ((syntaxAndLength & 0x8000) != 0x8000) return 0;
+    SectionLength = syntaxAndLength & 0x0fff;
     if (SectionLength > 1021) return 0;
 
-    Word2 = Buffer[Offset + 3] << 8 | Buffer[Offset + 4];
-    Byte3 = Buffer[Offset + 5];
+    TableIdExtension = Buffer[Offset + 3] << 8 | Buffer[Offset + 4];
+    versionAndCurrentNext = Buffer[Offset + 5];
     sectionNumber = Buffer[Offset + 6];
     lastSectionNumber = Buffer[Offset + 7];
     return 8;

@@ -76,13 +76,13 @@ internal class PSPackList : ISplitWriter {
     int offsetRest = offset;
     long sortCycles = sortDts * PSMuxer.SortFactor;
     try{
-      int unused;
+      int packLength;
       do {
 	// packNum is incremented before the key is formed, so each pack gets a distinct key and
 	// same-DTS packs sort in write order. Example: sortDts 3, packNum 0 gives 21001.
-	unused = packList[packNum++].Read(buffer, offsetRest, lengthRest, sortCycles + packNum, ptsOffset);
-	lengthRest -= unused;
-	offsetRest += unused;
+	packLength = packList[packNum++].Read(buffer, offsetRest, lengthRest, sortCycles + packNum, ptsOffset);
+	lengthRest -= packLength;
+	offsetRest += packLength;
       } while (lengthRest > 0);
     }
     catch (System.IndexOutOfRangeException e) {

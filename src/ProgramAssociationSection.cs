@@ -2,7 +2,7 @@ using System;
 using System.Text;
 
 internal class ProgramAssociationSection : PSISection {
-  public int TransportStreamId { get { return Word2; } }
+  public int TransportStreamId { get { return TableIdExtension; } }
   public int ProgramListLength { get { return programListLength; } }
 
   public int ServiceId (int Pos) {

@@ -75,7 +75,7 @@ abstract class AudioES
   public long LastCycles { get { return LastFrame.PTS.Cycles ; } } 
   public int Length = 0 ;
   // put all internal pts to IDD file
-  public void Write( BinaryWriter br ) 
+  public void Write( BinaryWriter bw ) 
   {
     for ( int a = startAbsWritePos ; a < absWritePos ; a++ )
     {
@@ -86,11 +86,11 @@ abstract class AudioES
       {
         // A resync entry is the marker -1 followed by the 64-bit cycle count before the frame's
         // hash, so the marker must not be a valid HashCode.
-        br.Write( PtsIndicatorHash ) ;
-        br.Write( af.PTS.Cycles ) ;
+        bw.Write( PtsIndicatorHash ) ;
+        bw.Write( af.PTS.Cycles ) ;
       }
       
-      br.Write( af.HashCode) ;
+      bw.Write( af.HashCode) ;
     }
     return ;
   }
@@ -155,13 +155,13 @@ abstract class AudioES
       {
         // read one frame
 
-        int free = GetFrame( absWritePos).Read( pes ) ;
+        int readResult = GetFrame( absWritePos).Read( pes ) ;
         // A positive result means the PES has no more data; the caller treats false as the end of
         // this audio stream.
-        if ( free > 0 )
+        if ( readResult > 0 )
           return false ;
 
-        if ( free == 0 )
+        if ( readResult == 0 )
         {
           break ;
         }
@@ -921,7 +921,7 @@ exitWriter:
     AudioES secondaryParser ;
     
     // reset streams
-    long maxCyclesInCurrentCycles = 0 ;
+    long maxAudioStartCycles = 0 ;
     for ( int a = 0 ; a < pls.Length ; a++ )
     {
       if ( a == primaryStream ) continue ; 
@@ -949,9 +949,9 @@ exitWriter:
         //reverse thinking
         //find the maximum synced time 
         //it can only be lower or equal current time of primary parser
-        long tmpMaxCyclesInCurrentCycles = secondaryParser.LastCycles ;
-        if ( tmpMaxCyclesInCurrentCycles > maxCyclesInCurrentCycles )
-         maxCyclesInCurrentCycles = tmpMaxCyclesInCurrentCycles ;
+        long audioStartCycles = secondaryParser.LastCycles ;
+        if ( audioStartCycles > maxAudioStartCycles )
+         maxAudioStartCycles = audioStartCycles ;
       }
     }
 
@@ -983,7 +983,7 @@ exitWriter:
       currentCycles = primaryParser.StartCycles ;
 
       // skip one packet and continue if out of sync! 
-      if ( currentCycles < maxCyclesInCurrentCycles )
+      if ( currentCycles < maxAudioStartCycles )
         continue ;
       
       // log resync 
@@ -998,7 +998,6 @@ exitWriter:
       
       // second read until to new cycles
       bool isAudioFormatChange = false ;
-      long secondaryCurrentCycles = 0 ; 
       for ( int a = 0 ; a < pls.Length ; a++ )
       {
         if ( a == primaryStream || pls[a].IsActive == false ) continue ;

@@ -24,27 +24,27 @@ class FirstMP2Pack:PSPack {
 			this.sortCycles = sortCycles;
 		else if(pts.Cycles == 0)
 			pts.Cycles = sortCycles/PSMuxer.SortFactor;
-		int l;
-		if(Length - usedLength - length >= 0) l = length;
-		else l = Length - usedLength;
-		Array.Copy(buffer,offset,this.buffer,dataOffset + usedLength,l);
-		if(l == length && pts.Cycles == 0)
+		int packLength;
+		if(Length - usedLength - length >= 0) packLength = length;
+		else packLength = Length - usedLength;
+		Array.Copy(buffer,offset,this.buffer,dataOffset + usedLength,packLength);
+		if(packLength == length && pts.Cycles == 0)
 			pts.Cycles = this.sortCycles/PSMuxer.SortFactor;
-		usedLength += l;
-		return l;
+		usedLength += packLength;
+		return packLength;
 	}
 	public override void Write(ISplitWriter s,SystemClockReference scr) {
 		buffer[4] = (byte)((usedLength + 11) >> 8);
 		buffer[5] = (byte)((usedLength + 11) & 0xff);
 		pts.Write(buffer,9,0x20);
-		int n = Length - usedLength;
-		if(n <= 7) {	// packheader at front
-			packHeader.Write(s,scr,n);
+		int packStuffingLength = Length - usedLength;
+		if(packStuffingLength <= 7) {	// packheader at front
+			packHeader.Write(s,scr,packStuffingLength);
 			s.Write(buffer,0,usedLength + dataOffset);
 		} else {	// packheader at back
 			packHeader.Write(s,scr,0);
 			s.Write(buffer,0,usedLength + dataOffset);
-			paddingPacket.Write(s,n);
+			paddingPacket.Write(s,packStuffingLength);
 		}
 		pts.Cycles = 0;
 		sortCycles = 0;
@@ -79,27 +79,27 @@ class MP2Pack:PSPack {
 			this.sortCycles = sortCycles;
 		else if(pts.Cycles == 0)
 			pts.Cycles = sortCycles/PSMuxer.SortFactor;
-		int l;
-		if(Length - usedLength - length >= 0) l = length;
-		else l = Length - usedLength;
-		Array.Copy(buffer,offset,this.buffer,dataOffset + usedLength,l);
-		if(l == length && pts.Cycles == 0)
+		int packLength;
+		if(Length - usedLength - length >= 0) packLength = length;
+		else packLength = Length - usedLength;
+		Array.Copy(buffer,offset,this.buffer,dataOffset + usedLength,packLength);
+		if(packLength == length && pts.Cycles == 0)
 			pts.Cycles = this.sortCycles/PSMuxer.SortFactor;
-		usedLength += l;
-		return l;
+		usedLength += packLength;
+		return packLength;
 	}
 	public override void Write(ISplitWriter s,SystemClockReference scr) {
 		buffer[4] = (byte)((usedLength + 8) >> 8);
 		buffer[5] = (byte)((usedLength + 8) & 0xff);
 		pts.Write(buffer,9,0x20);
-		int n = Length - usedLength;
-		if(n <= 7) {	// packheader at front
-			packHeader.Write(s,scr,n);
+		int packStuffingLength = Length - usedLength;
+		if(packStuffingLength <= 7) {	// packheader at front
+			packHeader.Write(s,scr,packStuffingLength);
 			s.Write(buffer,0,usedLength + dataOffset);
 		} else {	// packheader at back
 			packHeader.Write(s,scr,0);
 			s.Write(buffer,0,usedLength + dataOffset);
-			paddingPacket.Write(s,n);
+			paddingPacket.Write(s,packStuffingLength);
 		}
 		pts.Cycles = 0;
 		sortCycles = 0;
@@ -142,30 +142,30 @@ class FirstAC3Pack:PSPack {
 			this.buffer[19] = (byte)(usedLength >> 8);
 			this.buffer[20] = (byte)(usedLength & 0xff);
 		}
-		int l;
-		if(Length - usedLength - length >= 0) l = length;
-		else l = Length - usedLength;
-		Array.Copy(buffer,offset,this.buffer,dataOffset + usedLength,l);
-		if(l == length && pts.Cycles == 0) {
+		int packLength;
+		if(Length - usedLength - length >= 0) packLength = length;
+		else packLength = Length - usedLength;
+		Array.Copy(buffer,offset,this.buffer,dataOffset + usedLength,packLength);
+		if(packLength == length && pts.Cycles == 0) {
 			pts.Cycles = this.sortCycles/PSMuxer.SortFactor;
 			this.buffer[19] = 0;
 			this.buffer[20] = 0;
 		}
-		usedLength += l;
-		return l;
+		usedLength += packLength;
+		return packLength;
 	}
 	public override void Write(ISplitWriter s,SystemClockReference scr) {
 		buffer[4] = (byte)((usedLength + 15) >> 8);
 		buffer[5] = (byte)((usedLength + 15) & 0xff);
 		pts.Write(buffer,9,0x20);
-		int n = Length - usedLength;
-		if(n <= 7) {	// packheader at front
-			packHeader.Write(s,scr,n);
+		int packStuffingLength = Length - usedLength;
+		if(packStuffingLength <= 7) {	// packheader at front
+			packHeader.Write(s,scr,packStuffingLength);
 			s.Write(buffer,0,usedLength + dataOffset);
 		} else {	// packheader at back
 			packHeader.Write(s,scr,0);
 			s.Write(buffer,0,usedLength + dataOffset);
-			paddingPacket.Write(s,n);
+			paddingPacket.Write(s,packStuffingLength);
 		}
 		pts.Cycles = 0;
 		sortCycles = 0;
@@ -205,30 +205,30 @@ class AC3Pack:PSPack {
 			this.buffer[16] = (byte)(usedLength >> 8);
 			this.buffer[17] = (byte)(usedLength & 0xff);
 		}
-		int l;
-		if(Length - usedLength - length >= 0) l = length;
-		else l = Length - usedLength;
-		Array.Copy(buffer,offset,this.buffer,dataOffset + usedLength,l);
-		if(l == length && this.pts.Cycles == 0) {
+		int packLength;
+		if(Length - usedLength - length >= 0) packLength = length;
+		else packLength = Length - usedLength;
+		Array.Copy(buffer,offset,this.buffer,dataOffset + usedLength,packLength);
+		if(packLength == length && this.pts.Cycles == 0) {
 			this.pts.Cycles = this.sortCycles/PSMuxer.SortFactor;
 			this.buffer[16] = 0;
 			this.buffer[17] = 0;
 		}
-		usedLength += l;
-		return l;
+		usedLength += packLength;
+		return packLength;
 	}
 	public override void Write(ISplitWriter s,SystemClockReference scr) {
 		buffer[4] = (byte)((usedLength + 12) >> 8);
 		buffer[5] = (byte)((usedLength + 12) & 0xff);
 		pts.Write(buffer,9,0x20);
-		int n = Length - usedLength;
-		if(n <= 7) {	// packheader at front
-			packHeader.Write(s,scr,n);
+		int packStuffingLength = Length - usedLength;
+		if(packStuffingLength <= 7) {	// packheader at front
+			packHeader.Write(s,scr,packStuffingLength);
 			s.Write(buffer,0,usedLength + dataOffset);
 		} else {	// packheader at back
 			packHeader.Write(s,scr,0);
 			s.Write(buffer,0,usedLength + dataOffset);
-			paddingPacket.Write(s,n);
+			paddingPacket.Write(s,packStuffingLength);
 		}
 		pts.Cycles = 0;
 		sortCycles = 0;

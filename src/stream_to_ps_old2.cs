@@ -542,7 +542,6 @@ class DBoxRecordControl:IRecordControl {
 	}
 
 	private bool ParseStartCommand(byte[] message,int length) {
-		int nAudio = 0;
 		string xml = Encoding.UTF8.GetString(message,0,length);
 		xml = Regex.Replace(xml,"<audio\\b[^>]*>",new MatchEvaluator(CorrectAudioTag));
 		try {
@@ -580,7 +579,6 @@ class DBoxRecordControl:IRecordControl {
 						while(reader.MoveToNextAttribute())
 							if(reader.Name == "pid") {
 								int i = Convert.ToInt32(reader.Value);
-								++nAudio;
 								record.Args.AddAudioPid(i);
 							}
 					} else
