@@ -149,16 +149,21 @@ class ESSplitWriter : ISplitWriter
     file.Write (buffer, offset, length);
   }
 
+  void CloseIndexFiles ()
+  {
+    iddFile.Close ();
+    if (infoFile.CanWrite)
+      InfoWriter.Write (Encoding.UTF8.GetBytes ("</IndexContainer>"));
+    infoFile.Close ();
+  }
+
   /// <summary>
   /// Closes the current index first, records the finished file's length, and then opens the next
   /// numbered set.
   /// </summary>
   public void Split ()
   {
-    iddFile.Close ();
-    if (infoFile.CanWrite)
-      InfoWriter.Write (Encoding.UTF8.GetBytes ("</IndexContainer>"));
-    infoFile.Close ();
+    CloseIndexFiles ();
 
     if (!isActive)
       return;
@@ -175,10 +180,7 @@ class ESSplitWriter : ISplitWriter
 
   public void Close ()
   {
-    iddFile.Close ();
-    if (infoFile.CanWrite)
-      InfoWriter.Write (Encoding.UTF8.GetBytes ("</IndexContainer>"));
-    infoFile.Close ();
+    CloseIndexFiles ();
 
     if (!isActive)
       return;
